@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+
+namespace AlmeRa.Domain.Interfaces.Infrastructure.Helpers;
+
+public interface ILogHelper
+{
+    /// <summary>
+    /// conteudo is any object; prefixo defaults to NotaSegura, the same for every level.
+    /// </summary>
+    Task LogInfoAsync(string titulo, object conteudo, string prefixo = "NotaSegura");
+    Task LogWarnAsync(string titulo, object conteudo, string prefixo = "NotaSegura");
+    Task LogErrorAsync(string titulo, object conteudo, string prefixo = "NotaSegura");
+}
