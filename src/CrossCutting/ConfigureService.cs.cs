@@ -13,6 +13,7 @@ using System.Net.Http;
 using AlmeRa.Domain.Interfaces.Infrastructure.External.Dravavan_Controle;
 using AlmeRa.Domain.Interfaces.Infrastructure.External.PlugStorage;
 using AlmeRa.Infrastructure.External.Dravavan_Controle;
+using AlmeRa.Infrastructure.External.PlugStorage;
 using AlmeRa.Domain.Interfaces.Database.Repository.ESIST;
 using AlmeRa.Database.Repository.ESIST;
 

@@ -87,11 +87,11 @@ namespace AlmeRa.Database.Repository.CAFISIST
             // Opens a separate database chosen by the sale date, outside the unit of work, and
             // disposes it when the method returns.
             await using var conn = _fileHelper.CreateDbArquivosConnectionByDate(
-                referenceDate: dtVenda,
+                data: dtVenda,
                 user: "sysdba",
                 password: "masterkey",
                 charset: "ISO8859_1",
-                pooling: true);
+                validateFile: true);
 
             await conn.OpenAsync(ct);
 

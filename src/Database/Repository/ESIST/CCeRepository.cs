@@ -33,7 +33,7 @@ public class CCeRepository : ICCeRepository
     {
         _connection.Execute(
             CCeQueries.MarcarTentativaIncrementando(),
-            new { id, erro },
+            new { CCE_ID = id, erro },
             transaction: _uow.CurrentTransaction());
     }
 
@@ -49,14 +49,14 @@ public class CCeRepository : ICCeRepository
         {
             _connection.Execute(
                 CCeQueries.AtualizarStatusSemErro(),
-                new { idsTrat = idsArr, status },
+                new { IDS = idsArr, status },
                 transaction: _uow.CurrentTransaction());
         }
         else
         {
             _connection.Execute(
                 CCeQueries.AtualizarStatusComErro(),
-                new { idsTrat = idsArr, status, erro },
+                new { IDS = idsArr, status, erro },
                 transaction: _uow.CurrentTransaction());
         }
     }

@@ -24,7 +24,7 @@ internal class NFeLogRepository : INFeLogRepository
     {
         var newId = _connection.QuerySingle<int>(
             NFeLogQueries.InsertNotaLogReturningSeq(),
-            new { ntsNotaId = notaId, ntsStsCodAnt = stsCod, ntsCmptTxt = Trunc(complemento, 255) },
+            new { NOTA_ID = notaId, STSCOD = stsCod, COMPLEMENTO = Trunc(complemento, 255) },
             transaction: _uow.CurrentTransaction());
 
         return newId;

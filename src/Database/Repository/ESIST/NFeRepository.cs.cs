@@ -39,7 +39,7 @@ namespace AlmeRa.Database.Repository.ESIST
         {
             return _connection.Query<NFe>(
                 NFeQueries.ListarNFeEmitidasPendentesDeGuardaNoPlugStorage(),
-                new { LimiteNotas = limiteNotas, CnpjEmitente = cnpjEmitente },
+                new { Limite = limiteNotas, Cnpj = cnpjEmitente },
                 transaction: _uow.CurrentTransaction(),
                 buffered: true
             );
@@ -50,7 +50,7 @@ namespace AlmeRa.Database.Repository.ESIST
         {
             return _connection.Query<NFe>(
                 NFeQueries.ListarNFeCanceladasPendentesDeGuardaNoPlugStorage(),
-                new { LimiteNotas = limiteNotas, CnpjEmitente = cnpjEmitente },
+                new { Limite = limiteNotas, Cnpj = cnpjEmitente },
                 transaction: _uow.CurrentTransaction(),
                 buffered: true
             );

@@ -40,7 +40,7 @@ namespace AlmeRa.Database.Repository.ESIST
         public void AtualizarDataInicialParaBaixarXML(string modeloPlug, string dataIso)
         {
             int parametroId = MapParametroIdPorModelo(modeloPlug);
-            _connection.Execute(ParametroQueries.AtualizarDataInicialParaBaixarXMLPorId(), new { Id = parametroId, DataIso = dataIso }, transaction: _uow.CurrentTransaction());
+            _connection.Execute(ParametroQueries.AtualizarDataInicialParaBaixarXMLPorId(), new { Id = parametroId, Data = dataIso }, transaction: _uow.CurrentTransaction());
         }
 
         /// <summary>

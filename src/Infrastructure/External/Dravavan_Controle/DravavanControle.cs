@@ -147,7 +147,7 @@ public sealed class DravavanControle : IDravavanControle
                                 payload.Cnpj,
                                 payload.Host,
                                 payload.Comando,
-                                payload.Status,
+                                PayloadStatus = payload.Status,
                                 Response = TryParseJsonOrRaw(respText)
                             },
                             "NotaSegura");
@@ -167,7 +167,7 @@ public sealed class DravavanControle : IDravavanControle
                             payload.Cnpj,
                             payload.Host,
                             payload.Comando,
-                            payload.Status,
+                            PayloadStatus = payload.Status,
                             Response = TryParseJsonOrRaw(respText)
                         },
                         "NotaSegura");
@@ -329,7 +329,7 @@ public sealed class DravavanControle : IDravavanControle
                             payload.Cnpj,
                             payload.Host,
                             payload.Comando,
-                            payload.Status,
+                            PayloadStatus = payload.Status,
                             Response = TryParseJsonOrRaw(respText)
                         },
                         "NotaSegura");
@@ -348,7 +348,7 @@ public sealed class DravavanControle : IDravavanControle
                         payload.Cnpj,
                         payload.Host,
                         payload.Comando,
-                        payload.Status,
+                        PayloadStatus = payload.Status,
                         Response = TryParseJsonOrRaw(respText)
                     },
                     "NotaSegura");

@@ -5,9 +5,9 @@ namespace AlmeRa.Domain.Interfaces.Infrastructure.Helpers;
 public interface ILogHelper
 {
     /// <summary>
-    /// conteudo is any object; prefixo defaults to NotaSegura, the same for every level.
+    /// conteudo is any object; modulo defaults to NotaSegura, the same for every level.
     /// </summary>
-    Task LogInfoAsync(string titulo, object conteudo, string prefixo = "NotaSegura");
-    Task LogWarnAsync(string titulo, object conteudo, string prefixo = "NotaSegura");
-    Task LogErrorAsync(string titulo, object conteudo, string prefixo = "NotaSegura");
+    Task LogInfoAsync(string titulo, object conteudo, string modulo = "NotaSegura");
+    Task LogWarnAsync(string titulo, object conteudo, string modulo = "NotaSegura");
+    Task LogErrorAsync(string titulo, object conteudo, string modulo = "NotaSegura");
 }
