@@ -14,9 +14,15 @@ stub="http://127.0.0.1:$ALMERA_STUB_PORTA"
 
 "$raiz/scripts/firebird.sh"
 
-if ! (echo >"/dev/tcp/127.0.0.1/$ALMERA_STUB_PORTA") 2>/dev/null; then
+pid="$ALMERA_STUB_DADOS/servidor.pid"
+if ! { [ -f "$pid" ] && kill -0 "$(cat "$pid")" 2>/dev/null; }; then
+  if (echo >"/dev/tcp/127.0.0.1/$ALMERA_STUB_PORTA") 2>/dev/null; then
+    echo "porta $ALMERA_STUB_PORTA ocupada por outro processo (o stand-in de outra cópia?): encerre-o ou use ALMERA_STUB_PORTA" >&2
+    exit 1
+  fi
   mkdir -p "$ALMERA_STUB_DADOS"
   nohup python3 "$raiz/stubs/servidor.py" >>"$ALMERA_STUB_DADOS/servidor.log" 2>&1 &
+  echo $! >"$pid"
   for _ in $(seq 50); do (echo >"/dev/tcp/127.0.0.1/$ALMERA_STUB_PORTA") 2>/dev/null && break; sleep 0.2; done
 fi
 
