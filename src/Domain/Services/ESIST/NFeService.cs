@@ -197,7 +197,7 @@ public class NFeService : INFeService
         var falhas = new List<(string Chave, string Motivo)>();
         bool interrompido = false;
 
-        for (var dia = dataInicial; dia <= hoje && !interrompido; dia = dia.AddDays(1))
+        for (var dia = dataInicial; dia <= hoje; dia = dia.AddDays(1))
         {
             var falhasAntes = falhas.Count;
             string? lastId = null;
@@ -248,12 +248,9 @@ public class NFeService : INFeService
                 lastId = pagina.LastId;
             }
 
-            if (interrompido)
-                break;
-
-            if (falhas.Count > falhasAntes)
+            // Listagem ou documento com falha: o checkpoint fica neste dia e a próxima execução o processa de novo.
+            if (interrompido || falhas.Count > falhasAntes)
             {
-                // O checkpoint fica neste dia: a próxima execução o processa de novo.
                 interrompido = true;
                 break;
             }
