@@ -14,6 +14,14 @@ stub="http://127.0.0.1:$ALMERA_STUB_PORTA"
 
 "$raiz/scripts/firebird.sh"
 
+# The stand-in's certificate for the Dravavan-Controle endpoint, trusted by the program's process.
+cert="$ALMERA_STUB_DADOS/controle"
+if [ ! -f "$cert.key" ]; then
+  mkdir -p "$ALMERA_STUB_DADOS"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=api.relatorios.example" \
+    -addext "subjectAltName=DNS:api.relatorios.example" -keyout "$cert.key" -out "$cert.crt" 2>/dev/null
+fi
+
 pid="$ALMERA_STUB_DADOS/servidor.pid"
 if ! { [ -f "$pid" ] && kill -0 "$(cat "$pid")" 2>/dev/null; }; then
   if (echo >"/dev/tcp/127.0.0.1/$ALMERA_STUB_PORTA") 2>/dev/null; then
@@ -33,19 +41,25 @@ if ! dotnet build "$raiz/src/AlmeRa.csproj" -c Release -nologo -v q >"$raiz/.run
 fi
 saida="$raiz/src/bin/Release/net10.0"
 
-if [ ! -f "$saida/AlmeRa.ini" ]; then
+if [ ! -f "$saida/AlmeRa.ini" ] || ! grep -q '^USUARIO=' "$saida/AlmeRa.ini"; then
   cat >"$saida/AlmeRa.ini" <<INI
 [ESIST]
 SERVIDOR=localhost
 BANCO=$dados/ESIST.FDB
+USUARIO=SYSDBA
+SENHA=masterkey
 
 [CAFISIST]
 SERVIDOR=localhost
 BANCO=$dados/CAFISIST.FDB
+USUARIO=SYSDBA
+SENHA=masterkey
 
 [DBARQUIVOS]
 SERVIDOR=localhost
 PASTA=$dados/dbarquivos
+USUARIO=SYSDBA
+SENHA=masterkey
 
 [API]
 URL=$stub
@@ -55,5 +69,6 @@ CNPJ=${ALMERA_CNPJ:-11222333000181}
 INI
 fi
 
-# Dravavan-Controle keeps its fixed endpoint: the proxy of this process leads it to the stand-in.
-HTTP_PROXY="$stub" HTTPS_PROXY="$stub" NO_PROXY= exec dotnet "$saida/AlmeRa.dll" "$@"
+# Dravavan-Controle keeps its fixed endpoint: the proxy of this process leads it to the stand-in,
+# whose certificate this process trusts beside the system's.
+SSL_CERT_FILE="$cert.crt" HTTP_PROXY="$stub" HTTPS_PROXY="$stub" NO_PROXY= exec dotnet "$saida/AlmeRa.dll" "$@"

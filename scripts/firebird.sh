@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Prepares the local Firebird for AlmeRa: installs Debian's firebird3.0-server when missing, sets
-# SYSDBA's password to the one the program uses (masterkey), starts the server when it is not
-# running and creates ESIST, CAFISIST and this month's DBARQUIVOS from src/Database/Schema when
-# they are missing. Databases go to ALMERA_DADOS (default /var/lib/firebird/3.0/data/almera).
+# SYSDBA's password to the one almera.sh writes into the INI (masterkey), starts the server when it
+# is not running and creates ESIST, CAFISIST and this month's DBARQUIVOS from src/Database/Schema
+# when they are missing. Databases go to ALMERA_DADOS (default /var/lib/firebird/3.0/data/almera).
 set -euo pipefail
 
 raiz="$(cd "$(dirname "$0")/.." && pwd)"

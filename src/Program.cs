@@ -7,6 +7,7 @@ using AlmeRa.Domain.Interfaces.Services.ESIST;
 using AlmeRa.Infrastructure;
 using AlmeRa.Infrastructure.Helpers;
 using Microsoft.Extensions.DependencyInjection;
+using System.Globalization;
 
 namespace AlmeRa
 {
@@ -35,9 +36,9 @@ namespace AlmeRa
             // Version and date feed both the console banner and the injected RuntimeContext, so
             // they must be changed together.
             string Versao = "1.3.0";
-            // Parsed with an explicit pattern, so the result does not depend on the machine
-            // culture.
-            DateTime DataVersao = DateTime.ParseExact("24/02/2026", "dd/MM/yyyy", null);
+            // Parsed with an explicit pattern and the invariant culture, so the result does not
+            // depend on the machine culture.
+            DateTime DataVersao = DateTime.ParseExact("24/02/2026", "dd/MM/yyyy", CultureInfo.InvariantCulture);
 
             TextPrintingHelper.Inicio($"{Versao} | {DataVersao:dd/MM/yyyy}");
 
@@ -285,51 +286,50 @@ Padrões de observabilidade:
         }
 
         /// <summary>
-        /// Exceptions thrown while starting the log call are swallowed, but a faulted returned task
-        /// still reaches the awaiting caller.
+        /// Exceptions of the log call, thrown at once or through its task, are swallowed.
         /// </summary>
-        private static Task LogInfoSafeAsync(string titulo, object conteudo)
+        private static async Task LogInfoSafeAsync(string titulo, object conteudo)
         {
             if (LogHelper is null)
-                return Task.CompletedTask;
+                return;
 
             try
             {
-                return LogHelper.LogInfoAsync(titulo, conteudo, "NotaSegura");
+                await LogHelper.LogInfoAsync(titulo, conteudo, "NotaSegura");
             }
             catch
             {
-                return Task.CompletedTask;
+                // best-effort: o log nunca derruba o app
             }
         }
 
-        private static Task LogWarnSafeAsync(string titulo, object conteudo)
+        private static async Task LogWarnSafeAsync(string titulo, object conteudo)
         {
             if (LogHelper is null)
-                return Task.CompletedTask;
+                return;
 
             try
             {
-                return LogHelper.LogWarnAsync(titulo, conteudo, "NotaSegura");
+                await LogHelper.LogWarnAsync(titulo, conteudo, "NotaSegura");
             }
             catch
             {
-                return Task.CompletedTask;
+                // best-effort: o log nunca derruba o app
             }
         }
 
-        private static Task LogErrorSafeAsync(string titulo, object conteudo)
+        private static async Task LogErrorSafeAsync(string titulo, object conteudo)
         {
             if (LogHelper is null)
-                return Task.CompletedTask;
+                return;
 
             try
             {
-                return LogHelper.LogErrorAsync(titulo, conteudo, "NotaSegura");
+                await LogHelper.LogErrorAsync(titulo, conteudo, "NotaSegura");
             }
             catch
             {
-                return Task.CompletedTask;
+                // best-effort: o log nunca derruba o app
             }
         }
 

@@ -15,11 +15,12 @@ It replaces, on 127.0.0.1 only (port ALMERA_STUB_PORTA, default 8790):
           200 {"data": {"last_id", "count", "invoices": [...]}}
      GET  /invoices/xml?invoice_key=K   200 the XML of that document in entradas/, 404 when unknown
      GET  /armazenados/<file>           a stored document (the upload's link)
-2. The Dravavan-Controle reporting API. AlmeRa keeps its fixed endpoint; its process is pointed here
-   through HTTP_PROXY/HTTPS_PROXY, so the HTTPS attempt fails at the proxy (CONNECT is refused)
-   and the HTTP fallback arrives as POST http://<host>/Report/Execucao. A missing X-API-KEY gives
-   401, a payload without cnpj, Identificador, comando, status, host or versao gives 400; an
-   accepted report is kept as relatorios/<time>_<cnpj>.json and answered 200 JSON.
+2. The Dravavan-Controle reporting API. AlmeRa keeps its fixed HTTPS endpoint; its process is pointed
+   here through HTTPS_PROXY, and the CONNECT tunnel ends here in TLS with the certificate
+   controle.crt/controle.key of the data folder (made by almera.sh, which has the program trust
+   it), so the report arrives as POST /Report/Execucao. A missing X-API-KEY gives 401, a payload
+   without cnpj, Identificador, comando, status, host or versao gives 400; an accepted report is
+   kept as relatorios/<time>_<cnpj>.json and answered 200 JSON.
 
 Files live under ALMERA_STUB_DADOS (default .run/stub beside this folder).
 """
@@ -28,6 +29,7 @@ import hashlib
 import json
 import os
 import re
+import ssl
 import xml.etree.ElementTree as ET
 from datetime import date, datetime
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -96,6 +98,14 @@ class Handler(BaseHTTPRequestHandler):
     def autenticado(self):
         esperado = "Basic " + base64.b64encode(f"{EMAIL}:{SENHA}".encode("utf-8")).decode("ascii")
         return self.headers.get("Authorization") == esperado
+
+    def do_CONNECT(self):
+        """The HTTPS tunnel of a proxied call: answered here, in TLS, instead of being forwarded."""
+        self.send_response(200, "Connection established")
+        self.end_headers()
+        self.connection = TLS.wrap_socket(self.connection, server_side=True)
+        self.rfile, self.wfile = self.connection.makefile("rb"), self.connection.makefile("wb")
+        self.close_connection = False
 
     def do_POST(self):
         caminho = urlsplit(self.path).path
@@ -176,4 +186,6 @@ def emissao(raiz):
 if __name__ == "__main__":
     for pasta in (ARMAZENADOS, ENTRADAS, RELATORIOS):
         os.makedirs(pasta, exist_ok=True)
+    TLS = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
+    TLS.load_cert_chain(os.path.join(DADOS, "controle.crt"), os.path.join(DADOS, "controle.key"))
     ThreadingHTTPServer(("127.0.0.1", PORTA), Handler).serve_forever()

@@ -50,7 +50,8 @@ namespace AlmeRa.CrossCutting
                 // Resolved per scope, so each scope gets its own unopened connection built from
                 // the current INI values.
                 var fileHelper = sp.GetRequiredService<IFileHelper>();
-                var connString = fileHelper.BuildConnectionString(FileHelper.SistemaBd.ESIST, "sysdba", "masterkey", "ISO8859_1");
+                var iniPath = fileHelper.GetIniPath();
+                var connString = fileHelper.BuildConnectionString(FileHelper.SistemaBd.ESIST, fileHelper.ReadValue("ESIST", "USUARIO", iniPath), fileHelper.ReadValue("ESIST", "SENHA", iniPath), "ISO8859_1");
                 return new FbConnection(connString);
             });
 
@@ -60,7 +61,8 @@ namespace AlmeRa.CrossCutting
             (sp, _) =>
             {
                 var fileHelper = sp.GetRequiredService<IFileHelper>();
-                var connString = fileHelper.BuildConnectionString(FileHelper.SistemaBd.CAFISIST, "sysdba", "masterkey", "ISO8859_1");
+                var iniPath = fileHelper.GetIniPath();
+                var connString = fileHelper.BuildConnectionString(FileHelper.SistemaBd.CAFISIST, fileHelper.ReadValue("CAFISIST", "USUARIO", iniPath), fileHelper.ReadValue("CAFISIST", "SENHA", iniPath), "ISO8859_1");
                 return new FbConnection(connString);
             });
 

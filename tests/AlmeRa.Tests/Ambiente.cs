@@ -71,7 +71,7 @@ internal static class Ambiente
         => Bash(new[] { Path.Combine(Raiz, "almera.sh") }.Concat(args).ToArray());
 
     /// <summary>
-    /// Runs the program with one INI key changed, then puts the INI back as it was.
+    /// Runs the program with one INI key (SECAO.CHAVE) changed, then puts the INI back as it was.
     /// </summary>
     public static (int Codigo, string Saida) ExecutarComIni(string chave, string valor, params string[] args)
     {
@@ -80,14 +80,36 @@ internal static class Ambiente
             Executar("HELP");
 
         var original = File.ReadAllText(ini);
+        var secao = "";
         try
         {
-            File.WriteAllLines(ini, original.Split('\n').Select(l => l.StartsWith(chave + "=") ? $"{chave}={valor}" : l.TrimEnd('\r')));
+            File.WriteAllLines(ini, original.Split('\n').Select(l => l.TrimEnd('\r')).Select(l =>
+            {
+                if (l.StartsWith('['))
+                    secao = l.Trim('[', ']');
+                return $"{secao}.{l}".StartsWith(chave + "=") ? l[..(l.IndexOf('=') + 1)] + valor : l;
+            }));
             return Executar(args);
         }
         finally
         {
             File.WriteAllText(ini, original);
+        }
+    }
+
+    /// <summary>
+    /// ./almera.sh with one environment variable set for it and the program.
+    /// </summary>
+    public static (int Codigo, string Saida) ExecutarCom(string variavel, string valor, params string[] args)
+    {
+        Environment.SetEnvironmentVariable(variavel, valor);
+        try
+        {
+            return Executar(args);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(variavel, null);
         }
     }
 

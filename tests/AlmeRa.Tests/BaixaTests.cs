@@ -108,7 +108,7 @@ public class BaixaTests
         Entrada(Chave(CnpjFornecedor, 55, 521), NFe(Chave(CnpjFornecedor, 55, 521), "521", Ontem));
         DataInicial(16, Ontem);
 
-        var (codigo, _) = ExecutarComIni("SENHA", "errada", "BAIXAR-NFE-DESTINADAS");
+        var (codigo, _) = ExecutarComIni("API.SENHA", "errada", "BAIXAR-NFE-DESTINADAS");
 
         Assert.Equal(0, codigo);
         Assert.Empty(Notas());

@@ -87,14 +87,16 @@ public class EnvioTests
     }
 
     [Fact]
-    public void Config_da_API_invalida_termina_com_99_sem_enviar_nada()
+    public void Config_invalida_da_API_ou_do_banco_termina_com_99_sem_enviar_nada()
     {
         var nota = InserirNota(CnpjEmpresa, 301, "AUTORIZADA", NFe(Chave(CnpjEmpresa, 55, 301), "301", DateTime.Today, CnpjEmpresa));
 
-        var (codigo, _) = ExecutarComIni("EMAIL", "", "ENVIAR-NFE-EMITIDAS");
+        var (codigo, _) = ExecutarComIni("API.EMAIL", "", "ENVIAR-NFE-EMITIDAS");
 
         Assert.Equal(99, codigo);
         Assert.Contains("API.EMAIL", File.ReadLines(LogDeErro).Last(l => l.Contains("Config inválida")));
+        // O ESIST é aberto com o usuário e a senha do INI.
+        Assert.Equal(99, ExecutarComIni("ESIST.SENHA", "errada", "ENVIAR-NFE-EMITIDAS").Codigo);
         Assert.Equal((null, null, null), Guarda("NOTA", "ID", nota));
         Assert.Empty(Armazenados());
     }
@@ -127,5 +129,17 @@ public class EnvioTests
         Assert.Contains("não localizado no DBARQUIVOS", erro);
         Assert.Equal(new[] { $"NFCe_{Chave(CnpjEmpresa, 65, 1)}.xml", $"NFCe_{Chave(CnpjEmpresa, 65, 2)}.xml" }, Armazenados());
         Assert.Equal(Nfce(2), File.ReadAllText(Path.Combine(Ambiente.Armazenados, $"NFCe_{Chave(CnpjEmpresa, 65, 2)}.xml")));
+
+        // O DBARQUIVOS é aberto com o usuário e a senha do INI: com a senha errada o XML não é lido.
+        using (var cafisist = Conectar(Cafisist))
+            cafisist.Execute("UPDATE VEND SET C2_GUARDA_DOC_STATUS = NULL, C2_GUARDA_DOC_TENTATIVAS = NULL WHERE NVENDA = 1");
+        File.Delete(Path.Combine(Ambiente.Armazenados, $"NFCe_{Chave(CnpjEmpresa, 65, 1)}.xml"));
+
+        ExecutarComIni("DBARQUIVOS.SENHA", "errada", "ENVIAR-NFCE-EMITIDAS");
+
+        (status, tentativas, erro) = Guarda("VEND", "NVENDA", 1);
+        Assert.Equal((30, 1), (status, tentativas));
+        Assert.Contains("não localizado no DBARQUIVOS", erro);
+        Assert.DoesNotContain($"NFCe_{Chave(CnpjEmpresa, 65, 1)}.xml", Armazenados());
     }
 }

@@ -21,6 +21,11 @@ public class ProgramaTests
         var semArgumento = Ambiente.Executar();
         Assert.Equal(0, semArgumento.Codigo);
         Assert.Contains("Nenhum argumento foi informado.", semArgumento.Saida);
+
+        // A data da versão não depende da cultura da máquina (ar-SA usa outro calendário).
+        var outraCultura = Ambiente.ExecutarCom("LC_ALL", "ar_SA.UTF-8", "HELP");
+        Assert.Equal(0, outraCultura.Codigo);
+        Assert.Contains("Guia de comandos suportados:", outraCultura.Saida);
     }
 
     [Fact]
@@ -31,6 +36,27 @@ public class ProgramaTests
         Assert.Equal(1, codigo);
         Assert.Contains("Comando 'XPTO' não identificado", saida);
         Assert.Contains("Guia de comandos suportados:", saida);
+    }
+
+    [Fact]
+    public void Falha_com_o_log_indisponivel_termina_com_99()
+    {
+        var logs = Path.Combine(Ambiente.Saida, "Logs");
+        var guardados = logs + ".guardados";
+        if (Directory.Exists(logs))
+            Directory.Move(logs, guardados);
+        Directory.CreateDirectory(Ambiente.Saida);
+        File.WriteAllText(logs, "");
+        try
+        {
+            Assert.Equal(99, Ambiente.Executar("ENVIAR-NFE-EMITIDAS").Codigo);
+        }
+        finally
+        {
+            File.Delete(logs);
+            if (Directory.Exists(guardados))
+                Directory.Move(guardados, logs);
+        }
     }
 
     [Fact]
@@ -52,6 +78,24 @@ public class ProgramaTests
         Ambiente.Executar("BAIXAR-CTE-DESTINADAS");
 
         Assert.Single(Directory.GetFiles(Ambiente.Relatorios));
+
+        // Um certificado em que o programa não confia (um intermediário na rede) não leva o
+        // relatório ao HTTP em texto puro.
+        esist.Execute("UPDATE PARAMETRO SET VALOR = NULL WHERE ID = 21");
+        var certificado = Path.Combine(Ambiente.Stub, "controle.crt");
+        var confiavel = File.ReadAllText(certificado);
+        File.WriteAllText(certificado, "");
+        try
+        {
+            Ambiente.Executar("BAIXAR-CTE-DESTINADAS");
+        }
+        finally
+        {
+            File.WriteAllText(certificado, confiavel);
+        }
+
+        Assert.Single(Directory.GetFiles(Ambiente.Relatorios));
+        Assert.Null(esist.QuerySingle<DateTime?>("SELECT VALOR FROM PARAMETRO WHERE ID = 21"));
     }
 
     [Fact]

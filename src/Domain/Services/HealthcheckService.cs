@@ -14,8 +14,8 @@ namespace AlmeRa.Domain.Services;
 /// <summary>
 /// Reports the daily healthcheck at most once per calendar day. The date in parameter 21 is written
 /// only after the API confirms the report, so any abort before that leaves the date unchanged and
-/// the next run tries again. Every exception is caught and logged, so this method never fails its
-/// caller.
+/// the next run tries again. Every exception is caught and logged, so this method fails its caller
+/// only when the log itself fails.
 /// </summary>
 public sealed class HealthcheckService : IHealthcheckService
 {
@@ -72,7 +72,7 @@ public sealed class HealthcheckService : IHealthcheckService
             // was moved back, also counts as already done and skips the run.
             if (ultimaData >= hoje)
             {
-                _log.LogInfoAsync(
+                await _log.LogInfoAsync(
                     "Controle | Healthcheck diário ignorado (já executado hoje)",
                     new
                     {
@@ -107,7 +107,7 @@ public sealed class HealthcheckService : IHealthcheckService
             }
             catch (Exception exMeta)
             {
-                _log.LogWarnAsync(
+                await _log.LogWarnAsync(
                     "Controle | Healthcheck abortado - Falha ao consultar CADEMP",
                     new
                     {
@@ -130,7 +130,7 @@ public sealed class HealthcheckService : IHealthcheckService
             // erpCodigo is not checked here, so a zero code is still reported.
             if (string.IsNullOrWhiteSpace(cnpj) || string.IsNullOrWhiteSpace(razaoSocial) || string.IsNullOrWhiteSpace(nomeFantasia))
             {
-                _log.LogWarnAsync(
+                await _log.LogWarnAsync(
                     "Controle | Healthcheck abortado - Metadados CADEMP inválidos",
                     new
                     {
@@ -153,7 +153,7 @@ public sealed class HealthcheckService : IHealthcheckService
             }
 
             // 3) Monta payload (mantém o mesmo formato atual)
-            var agora = DateTime.Now;
+            var agora = DateTime.UtcNow;
 
             var payload = new DravavanControleReportExecucaoPayload
             {
@@ -170,7 +170,7 @@ public sealed class HealthcheckService : IHealthcheckService
                 Comando = ComandoHealthcheck,
 
                 IniciadoEmUtc = agora,
-                FinalizadoEmUtc = DateTime.Now,
+                FinalizadoEmUtc = DateTime.UtcNow,
 
                 Status = 2, // 2 = Success
                 Resumo = $"Healthcheck diário (parâmetro {ParametroHealthcheckId}). Último comando: {comando}",
@@ -184,7 +184,7 @@ public sealed class HealthcheckService : IHealthcheckService
                 timeoutSeconds: DefaultTimeoutSeconds,
                 ct: ct);
 
-            _log.LogInfoAsync(
+            await _log.LogInfoAsync(
                 "Controle | Healthcheck diário executado (tentativa)",
                 new
                 {
@@ -203,7 +203,7 @@ public sealed class HealthcheckService : IHealthcheckService
             // 5) Só grava o parâmetro se a API confirmou OK
             if (!okApi)
             {
-                _log.LogWarnAsync(
+                await _log.LogWarnAsync(
                     "Controle | Healthcheck diário NÃO marcado (API retornou falha)",
                     new
                     {
@@ -225,7 +225,7 @@ public sealed class HealthcheckService : IHealthcheckService
                 _parametroRepository.RegistrarHealthcheckDravavanControleAlmeRa();
                 _uowEsist.Commit();
 
-                _log.LogInfoAsync(
+                await _log.LogInfoAsync(
                     "Controle | Healthcheck diário marcado (commitado) no parâmetro",
                     new
                     {
@@ -243,7 +243,7 @@ public sealed class HealthcheckService : IHealthcheckService
                 // reach the outer catch.
                 _uowEsist.Rollback();
 
-                _log.LogWarnAsync(
+                await _log.LogWarnAsync(
                     "Controle | Falha ao marcar parâmetro após report OK (rollback)",
                     new
                     {
@@ -260,7 +260,7 @@ public sealed class HealthcheckService : IHealthcheckService
         {
             // Cancellation is logged as a warning and not rethrown, so the caller cannot tell it
             // apart from a normal return.
-            _log.LogWarnAsync(
+            await _log.LogWarnAsync(
                 "Controle | Healthcheck diário cancelado (best-effort)",
                 new
                 {
@@ -273,7 +273,7 @@ public sealed class HealthcheckService : IHealthcheckService
         }
         catch (Exception ex)
         {
-            _log.LogWarnAsync(
+            await _log.LogWarnAsync(
                 "Controle | Falha no healthcheck diário (best-effort)",
                 new
                 {

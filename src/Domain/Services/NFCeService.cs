@@ -130,7 +130,6 @@ namespace AlmeRa.Domain.Services
                     if (r.Success)
                     {
                         _nfceRepository.AtualizarStatus(c.NVenda, c.NCaixa, GuardaDocMapper.ToDbValue(GuardaDocStatus.NFCeOk), null);
-                        sucesso.Add((c.NVenda, c.NCaixa));
 
                         TextPrintingHelper.SimplesMensagem(
                             "Sucesso",
@@ -152,6 +151,9 @@ namespace AlmeRa.Domain.Services
                     }
 
                     _uowCafisist.Commit();
+
+                    if (r.Success)
+                        sucesso.Add((c.NVenda, c.NCaixa));
                 }
                 catch (Exception exStatus)
                 {

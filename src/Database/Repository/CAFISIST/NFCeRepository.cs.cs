@@ -86,10 +86,11 @@ namespace AlmeRa.Database.Repository.CAFISIST
         {
             // Opens a separate database chosen by the sale date, outside the unit of work, and
             // disposes it when the method returns.
+            var iniPath = _fileHelper.GetIniPath();
             await using var conn = _fileHelper.CreateDbArquivosConnectionByDate(
                 data: dtVenda,
-                user: "sysdba",
-                password: "masterkey",
+                user: _fileHelper.ReadValue("DBARQUIVOS", "USUARIO", iniPath),
+                password: _fileHelper.ReadValue("DBARQUIVOS", "SENHA", iniPath),
                 charset: "ISO8859_1",
                 validateFile: true);
 

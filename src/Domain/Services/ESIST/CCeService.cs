@@ -140,7 +140,6 @@ public class CCeService : ICCeService
                 if (result.Success)
                 {
                     _cceRepository.AtualizarStatus(new[] { c.Id }, GuardaDocMapper.ToDbValue(GuardaDocStatus.CCeOk));
-                    sucesso.Add(c.Id);
                 }
                 else
                 {
@@ -156,7 +155,10 @@ public class CCeService : ICCeService
                 _uow.Commit();
 
                 if (result.Success)
+                {
+                    sucesso.Add(c.Id);
                     TextPrintingHelper.SimplesMensagem("Sucesso", $"Upload da carta de correção realizado com sucesso - Nota ID:{c.NotaId} - Sequência da CCe:{c.Sequencia}", true);
+                }
             }
             catch (Exception exResult)
             {

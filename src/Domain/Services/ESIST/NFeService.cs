@@ -134,7 +134,6 @@ public class NFeService : INFeService
                 if (result.Success)
                 {
                     _nfeRepository.AtualizarStatus(new[] { n.Id }, GuardaDocMapper.ToDbValue(statusOk));
-                    sucesso.Add(n.Id);
                 }
                 else
                 {
@@ -148,7 +147,10 @@ public class NFeService : INFeService
                 _uow.Commit();
 
                 if (result.Success)
+                {
+                    sucesso.Add(n.Id);
                     TextPrintingHelper.SimplesMensagem("Sucesso", $"Upload da {descricao} realizado com sucesso - Série:{n.Serie} - Número:{n.Numero}", true);
+                }
             }
             catch (Exception exResult)
             {

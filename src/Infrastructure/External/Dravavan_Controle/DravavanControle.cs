@@ -73,8 +73,9 @@ public sealed class DravavanControle : IDravavanControle
         if (await TrySendHttpsWithTlsFallback(jsonPayload, payload, timeoutSeconds, ct))
             return true;
 
-        // 2) HTTP fallback (para quando TLS está ruim em Windows velho)
-        return await TrySendHttpFallback(jsonPayload, payload, timeoutSeconds, ct);
+        // 2) HTTP fallback (para quando TLS está ruim em Windows velho): só com EnableLegacyTlsFallback,
+        // pois reenvia a chave e o payload em texto puro
+        return EnableLegacyTlsFallback && await TrySendHttpFallback(jsonPayload, payload, timeoutSeconds, ct);
     }
 
     // ------------------------------------------------------------
@@ -261,7 +262,7 @@ public sealed class DravavanControle : IDravavanControle
                     if (tentativa < maxTentativas) continue;
                     return false;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
                     _log.LogErrorAsync(
                         "Controle | Exceção não tratada no envio (HTTPS)",
@@ -412,7 +413,7 @@ public sealed class DravavanControle : IDravavanControle
                 if (tentativa < maxTentativas) continue;
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 _log.LogErrorAsync(
                     "Controle | Exceção não tratada no envio (HTTP fallback)",
