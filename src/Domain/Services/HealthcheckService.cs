@@ -172,7 +172,7 @@ public sealed class HealthcheckService : IHealthcheckService
                 IniciadoEmUtc = agora,
                 FinalizadoEmUtc = DateTime.UtcNow,
 
-                Status = 2, // 2 = Success
+                Status = StatusSuccess,
                 Resumo = $"Healthcheck diário (parâmetro {ParametroHealthcheckId}). Último comando: {comando}",
                 Erro = null,
                 StackTrace = null

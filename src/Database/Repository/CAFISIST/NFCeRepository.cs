@@ -96,8 +96,8 @@ namespace AlmeRa.Database.Repository.CAFISIST
 
             await conn.OpenAsync(ct);
 
-            await using var meldevo = conn.CreateCommand();
-            meldevo.CommandText = @"
+            await using var cmd = conn.CreateCommand();
+            cmd.CommandText = @"
                 SELECT ARQUIVO
                   FROM VEND_ARQUIVOS
                  WHERE NVENDA = @NVENDA
@@ -105,14 +105,14 @@ namespace AlmeRa.Database.Repository.CAFISIST
                    AND TIPCOD = 1
                  ORDER BY ID DESC
                  ROWS 1";
-            meldevo.CommandType = CommandType.Text;
+            cmd.CommandType = CommandType.Text;
 
-            meldevo.Parameters.Add(new FbParameter("@NVENDA", nVenda));
-            meldevo.Parameters.Add(new FbParameter("@NCAIXA", nCaixa));
+            cmd.Parameters.Add(new FbParameter("@NVENDA", nVenda));
+            cmd.Parameters.Add(new FbParameter("@NCAIXA", nCaixa));
 
             // SequentialAccess streams the BLOB instead of loading the row at once, so columns
             // must be read in order.
-            await using var reader = await meldevo.ExecuteReaderAsync(CommandBehavior.SequentialAccess, ct);
+            await using var reader = await cmd.ExecuteReaderAsync(CommandBehavior.SequentialAccess, ct);
             if (!await reader.ReadAsync(ct))
                 return null;
 
