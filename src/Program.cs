@@ -83,7 +83,7 @@ namespace AlmeRa
 
                 // Case-insensitive like the help check; every branch validates its services before
                 // logging or running anything.
-                switch (command.ToUpperInvariant())
+                switch (comandoUpper)
                 {
                     case "ENVIAR-NFE-EMITIDAS":
                         // Both services are checked up front so a missing CCe service fails before

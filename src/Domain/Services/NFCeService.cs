@@ -172,8 +172,6 @@ namespace AlmeRa.Domain.Services
 
                     TextPrintingHelper.SimplesMensagem("Erro", "Falha ao atualizar status (NFCe) - Consulte o log de erro para mais detalhes.", false);
                 }
-
-                xml = null;
             }
 
             await _logHelper.LogInfoAsync(
@@ -244,7 +242,7 @@ namespace AlmeRa.Domain.Services
 
             // Punctuation is stripped from the CNPJ before the 14-digit check; for example
             // "12.345.678/0001-90" becomes 14 digits and passes.
-            string cnpjDigits = new string((cnpjIni ?? "").Where(char.IsDigit).ToArray());
+            string cnpjDigits = new string(cnpjIni.Where(char.IsDigit).ToArray());
             if (!string.IsNullOrWhiteSpace(cnpjIni) && cnpjDigits.Length != 14)
                 erros.Add("API.CNPJ inválido (14 dígitos)");
 

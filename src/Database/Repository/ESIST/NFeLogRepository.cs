@@ -22,12 +22,10 @@ internal class NFeLogRepository : INFeLogRepository
 
     public int InserirNotaLog(int notaId, int stsCod = 12, string? complemento = null)
     {
-        var newId = _connection.QuerySingle<int>(
+        return _connection.QuerySingle<int>(
             NFeLogQueries.InsertNotaLogReturningSeq(),
             new { NOTA_ID = notaId, STSCOD = stsCod, COMPLEMENTO = Trunc(complemento, 255) },
             transaction: _uow.CurrentTransaction());
-
-        return newId;
     }
 
     private static string? Trunc(string? s, int max)

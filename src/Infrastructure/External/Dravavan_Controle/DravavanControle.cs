@@ -249,7 +249,7 @@ public sealed class DravavanControle : IDravavanControle
                             payload.Comando,
                             Exception = ex.Message,
                             Inner = ex.InnerException?.ToString(),
-                            StatusCode = ex.StatusCode is null ? (int?)null : (int)ex.StatusCode
+                            StatusCode = (int?)ex.StatusCode
                         },
                         "NotaSegura");
 
@@ -257,7 +257,7 @@ public sealed class DravavanControle : IDravavanControle
                         "Controle | Payload export (Postman) - HttpRequestException (HTTPS)",
                         payload,
                         jsonPayload,
-                        new { Tentativa = tentativa, Transport = "HTTPS", TlsProfile = profile.Name, Exception = ex.Message, Inner = ex.InnerException?.ToString(), StatusCode = ex.StatusCode is null ? (int?)null : (int)ex.StatusCode });
+                        new { Tentativa = tentativa, Transport = "HTTPS", TlsProfile = profile.Name, Exception = ex.Message, Inner = ex.InnerException?.ToString(), StatusCode = (int?)ex.StatusCode });
 
                     if (tentativa < maxTentativas) continue;
                     return false;
@@ -400,7 +400,7 @@ public sealed class DravavanControle : IDravavanControle
                         payload.Comando,
                         Exception = ex.Message,
                         Inner = ex.InnerException?.ToString(),
-                        StatusCode = ex.StatusCode is null ? (int?)null : (int)ex.StatusCode
+                        StatusCode = (int?)ex.StatusCode
                     },
                     "NotaSegura");
 
@@ -408,7 +408,7 @@ public sealed class DravavanControle : IDravavanControle
                     "Controle | Payload export (Postman) - HttpRequestException (HTTP fallback)",
                     payload,
                     jsonPayload,
-                    new { Tentativa = tentativa, Transport = "HTTP", Exception = ex.Message, Inner = ex.InnerException?.ToString(), StatusCode = ex.StatusCode is null ? (int?)null : (int)ex.StatusCode });
+                    new { Tentativa = tentativa, Transport = "HTTP", Exception = ex.Message, Inner = ex.InnerException?.ToString(), StatusCode = (int?)ex.StatusCode });
 
                 if (tentativa < maxTentativas) continue;
                 return false;
@@ -458,13 +458,11 @@ public sealed class DravavanControle : IDravavanControle
 
     private static IReadOnlyList<TlsProfile> BuildTlsProfiles()
     {
-        var list = new List<TlsProfile>
+        return new List<TlsProfile>
         {
             new("TLS12", SslProtocols.Tls12),
             new("TLS13", SslProtocols.Tls13),
         };
-
-        return list;
     }
 
     private static HttpClient CriarHttpClientHttps(int timeoutSeconds, TlsProfile profile)
@@ -479,14 +477,12 @@ public sealed class DravavanControle : IDravavanControle
             }
         };
 
-        var http = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             Timeout = TimeSpan.FromSeconds(Math.Max(5, timeoutSeconds)),
             DefaultRequestVersion = HttpVersion.Version11,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower
         };
-
-        return http;
     }
 
     private static HttpClient CriarHttpClientHttp(int timeoutSeconds)
@@ -497,14 +493,12 @@ public sealed class DravavanControle : IDravavanControle
             Proxy = HttpClient.DefaultProxy
         };
 
-        var http = new HttpClient(handler)
+        return new HttpClient(handler)
         {
             Timeout = TimeSpan.FromSeconds(Math.Max(5, timeoutSeconds)),
             DefaultRequestVersion = HttpVersion.Version11,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower
         };
-
-        return http;
     }
 
     private static bool IsSslRelated(HttpRequestException ex)
@@ -552,9 +546,7 @@ public sealed class DravavanControle : IDravavanControle
 
     private static string Sha256Hex(string input)
     {
-        var bytes = Encoding.UTF8.GetBytes(input);
-        var hash = SHA256.HashData(bytes);
-        return Convert.ToHexString(hash);
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(input)));
     }
 
     private static string Trunc(string s, int max)
